@@ -1,0 +1,5 @@
+using System;
+
+namespace MelleRix.RenneDor.Extensions {
+    public class DictionaryIgnoreAttribute : Attribute { }
+}
