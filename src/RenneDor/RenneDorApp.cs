@@ -133,7 +133,7 @@ namespace RenneDor
         }
         
 
-        private static string GetAppVersion(string appExecutable)
+        internal static string GetAppVersion(string appExecutable)
         {
             var version = "";
             var lines = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(appExecutable), "version.txt"));
@@ -149,6 +149,7 @@ namespace RenneDor
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = RenneDorApp.CertCallback;
 
             try
             {
@@ -293,7 +294,7 @@ namespace RenneDor
         }
         private void CreateShortcuts()
         {
-            var exe = Path.Combine(this.AppFolder, PROD_FOLDER_NAME, @"JobBook\JobBook.exe");
+            var exe = Path.Combine(this.AppFolder, PROD_FOLDER_NAME, "JobBook", "JobBook.exe");
             var installerExe = Path.Combine(this.AppFolder, @"RenneDor", @"RenneDor.exe");
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "MelleRix Communications");
             if (this._firstInstall)
@@ -324,7 +325,7 @@ namespace RenneDor
 
         private void DeleteShortcuts()
         {
-            var filename3 = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + @"\Job Book.lnk";
+            var filename3 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), @"Job Book.lnk");
             if (File.Exists(filename3))
             {
                 File.Delete(filename3);
