@@ -650,11 +650,11 @@ namespace MelleRix.RenneDor.Extensions {
             writer.Write( s );
             writer.Flush();
             gzipStream.Flush();
-            var bytes = memStream.ToArray();
-            var base64 = Convert.ToBase64String( bytes );
             writer.Close();
             gzipStream.Close();
             memStream.Close();
+            var bytes = memStream.ToArray();
+            var base64 = Convert.ToBase64String( bytes );
             return base64;
         }
 
@@ -668,10 +668,10 @@ namespace MelleRix.RenneDor.Extensions {
             writer.Write( s );
             writer.Flush();
             gzipStream.Flush();
-            var bytes = memStream.ToArray();
             writer.Close();
             gzipStream.Close();
             memStream.Close();
+            var bytes = memStream.ToArray();
             return bytes;
         }
 

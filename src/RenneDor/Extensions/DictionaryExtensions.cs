@@ -464,22 +464,22 @@ namespace MelleRix.RenneDor.Extensions {
                     }
                     break;
                 case "<":
-                    if (String.CompareOrdinal(filterValue, dataValue) < 0) {
+                    if (String.CompareOrdinal(dataValue, filterValue) < 0) {
                         return true;
                     }
                     break;
                 case "<=":
-                    if (String.CompareOrdinal(filterValue, dataValue) <= 0) {
+                    if (String.CompareOrdinal(dataValue, filterValue) <= 0) {
                         return true;
                     }
                     break;
                 case ">":
-                    if (String.CompareOrdinal(filterValue, dataValue) > 0) {
+                    if (String.CompareOrdinal(dataValue, filterValue) > 0) {
                         return true;
                     }
                     break;
                 case ">=":
-                    if (String.CompareOrdinal(filterValue, dataValue) >= 0) {
+                    if (String.CompareOrdinal(dataValue, filterValue) >= 0) {
                         return true;
                     }
                     break;
@@ -764,7 +764,7 @@ namespace MelleRix.RenneDor.Extensions {
                     output.Remove(output.Length - 1, 1);
                     startIndex = outputIndex - 1;
                     endIndex = 0;
-                    while (outputIndex < charArray.Length) {
+                    while (outputIndex < charArray.Length - 1) {
                         outputIndex++;
                         if (charArray[outputIndex] == '{') {
                             depth++;
@@ -879,7 +879,7 @@ namespace MelleRix.RenneDor.Extensions {
                     output.Remove(output.Length - 1, 1);
                     startIndex = outputIndex - 1;
                     endIndex = 0;
-                    while (outputIndex < charArray.Length) {
+                    while (outputIndex < charArray.Length - 1) {
                         outputIndex++;
                         if (charArray[outputIndex] == '{') {
                             depth++;
@@ -1021,7 +1021,7 @@ namespace MelleRix.RenneDor.Extensions {
                             var cellValue = row[column.ColumnName].ToString();
                             newRow[column.ColumnName] = cellValue;
                         } else {
-                            row[column.ColumnName] = "";
+                            newRow[column.ColumnName] = "";
                         }
                     }
                     table.Rows.Add(newRow);
