@@ -70,7 +70,7 @@ namespace RenneDor
 
         public static string GetFromRegistry(string folder, string key, string defaultValue = "")
         {
-            var keyValue = "";
+            string keyValue = null;
             var reg = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Default)
                 .OpenSubKey(@"Software\MelleRix\Jobbook\" + folder, true);
             if (reg != null)

@@ -187,6 +187,7 @@ namespace RenneDor.Tests
 
             Assert.Equal("value", RenneDorApp.GetFromRegistry("Tests", "Key"));
             Assert.Equal("none", RenneDorApp.GetFromRegistry("Tests", "Other", "none"));
+            Assert.Equal("def", RenneDorApp.GetFromRegistry("Nothing", "Key", "def"));
         }
     }
 }

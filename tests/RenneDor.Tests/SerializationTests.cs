@@ -70,6 +70,7 @@ namespace RenneDor.Tests
         {
             AssertSame(this._manifest.SerializeToJsonString().DeserializeFromJsonString<VersionManifest>());
             AssertSame((VersionManifest)DeserializationExtensions.DeserializeFromJsonString(this._manifest.SerializeToJsonString(true)));
+            Assert.Equal(new List<int> { 1, 2 }, DeserializationExtensions.DeserializeFromJsonString(new List<int> { 1, 2 }.SerializeToJsonString(true)));
 
             this._manifest.SerializeToJsonFile(this.File("m.json"));
             AssertSame(this.File("m.json").DeserializeFromJsonFile<VersionManifest>());

@@ -472,7 +472,7 @@ namespace MelleRix.Common.Extensions
 
             typeName = typeName.Replace("*/", "");
 
-            json = json.Substring(0, ind - 1);
+            json = json.Substring(0, ind);
 
             Type t = Type.GetType(typeName, false);
 
