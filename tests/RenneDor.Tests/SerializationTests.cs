@@ -50,6 +50,7 @@ namespace RenneDor.Tests
 
             this._manifest.SerializeToXmlFile(this.File("m.xml"));
             AssertSame(this.File("m.xml").DeserializeFromXmlFile<VersionManifest>());
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToXmlFile(this.File("none/m.xml")));
 
             var stream = new MemoryStream();
             this._manifest.SerializeToXmlStream(stream);
@@ -59,10 +60,13 @@ namespace RenneDor.Tests
         [Fact]
         public void DataContractXmlRoundTripsThroughStringAndFile()
         {
-            AssertSame(this._manifest.SerializeToDcXmlString().DeserializeFromDcXmlString<VersionManifest>());
+            var dc = this._manifest.SerializeToDcXmlString();
+            AssertSame(dc.DeserializeFromDcXmlString<VersionManifest>());
+            AssertSame(dc.Substring(0, dc.LastIndexOf("<!--")).DeserializeFromXmlString<VersionManifest>());
 
             this._manifest.SerializeToDcXmlFile(this.File("m.dc"));
             AssertSame(this.File("m.dc").DeserializeFromDcXmlFile<VersionManifest>());
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToDcXmlFile(this.File("none/m.dc")));
         }
 
         [Fact]
@@ -74,6 +78,7 @@ namespace RenneDor.Tests
 
             this._manifest.SerializeToJsonFile(this.File("m.json"));
             AssertSame(this.File("m.json").DeserializeFromJsonFile<VersionManifest>());
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToJsonFile(this.File("none/m.json")));
         }
 
         [Fact]
@@ -86,6 +91,9 @@ namespace RenneDor.Tests
             AssertSame(this.File("m.xml.gz").DeserializeFromCompressedXmlFile<VersionManifest>());
             AssertSame(this.File("m.dc.gz").DeserializeFromCompressedDcXmlFile<VersionManifest>());
             AssertSame(this.File("m.json.gz").DeserializeFromCompressedJsonFile<VersionManifest>());
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedXmlFile(this.File("none/m.xml.gz")));
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedDcXmlFile(this.File("none/m.dc.gz")));
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedJsonFile(this.File("none/m.json.gz")));
         }
 
         [Fact]
@@ -101,6 +109,9 @@ namespace RenneDor.Tests
             Assert.Null(this.File("m.xml.enc").DeserializeFromCompressedEncryptedXmlFile<VersionManifest>("wrong"));
             Assert.Null(this.File("m.dc.enc").DeserializeFromCompressedEncryptedDcXmlFile<VersionManifest>("wrong"));
             Assert.Null(this.File("m.json.enc").DeserializeFromCompressedEncryptedJsonFile<VersionManifest>("wrong"));
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedEncryptedXmlFile(this.File("none/m.xml.enc"), "secret"));
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedEncryptedDcXmlFile(this.File("none/m.dc.enc"), "secret"));
+            Assert.ThrowsAny<IOException>(() => this._manifest.SerializeToCompressedEncryptedJsonFile(this.File("none/m.json.enc"), "secret"));
         }
 
         [Fact]
@@ -127,6 +138,7 @@ namespace RenneDor.Tests
 
             Assert.Equal("1.2.0.0", versions[0].Version);
             Assert.Equal(0, new VersionInfo { Version = "1.2.0.0" }.CompareTo(new VersionInfo { Version = "1.2.0.0" }));
+            Assert.True(new VersionInfo { Version = "2.0" }.CompareTo(new VersionInfo { Version = "1.2.3.4" }) > 0);
         }
     }
 }

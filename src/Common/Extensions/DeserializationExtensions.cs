@@ -340,6 +340,7 @@ namespace MelleRix.Common.Extensions
             typeName = typeName.Replace(" ", "");
 
             typeName = typeName.Replace("-->", "");
+            typeName = typeName.Trim();
 
             Type t = Type.GetType(typeName, false);
 
@@ -471,6 +472,7 @@ namespace MelleRix.Common.Extensions
             typeName = typeName.Replace(" ", "");
 
             typeName = typeName.Replace("*/", "");
+            typeName = typeName.Trim();
 
             json = json.Substring(0, ind);
 
@@ -606,7 +608,7 @@ namespace MelleRix.Common.Extensions
                 return null;
 
             if (xml.IndexOf("http://schemas.datacontract.org") > 0)
-                return DeserializeFromDcXmlString(xml);
+                return DeserializeFromDcXmlString(xml, objectType);
 
             XmlSerializer ser = new XmlSerializer(objectType);
 

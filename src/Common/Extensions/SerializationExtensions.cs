@@ -24,7 +24,7 @@ namespace MelleRix.Common.Extensions
             try
             {
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress);
+                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress, true);
                 SerializeToDcXmlStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -34,7 +34,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
 
@@ -44,8 +44,8 @@ namespace MelleRix.Common.Extensions
             {
                 RijndaelManaged aes = AesGenerateKey(password);
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write);
-                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress);
+                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write, true);
+                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress, true);
                 SerializeToDcXmlStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -58,6 +58,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
         public static void SerializeToCompressedEncryptedJsonFile(this object item, string filename, string password)
@@ -66,8 +67,8 @@ namespace MelleRix.Common.Extensions
             {
                 RijndaelManaged aes = AesGenerateKey(password);
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write);
-                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress);
+                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write, true);
+                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress, true);
                 SerializeToJsonStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -80,6 +81,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }public static void SerializeToCompressedEncryptedXmlFile(this object item, string filename, string password)
         {
@@ -87,8 +89,8 @@ namespace MelleRix.Common.Extensions
             {
                 RijndaelManaged aes = AesGenerateKey(password);
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write);
-                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress);
+                CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write, true);
+                GZipStream gzip = new GZipStream(cs, CompressionMode.Compress, true);
                 SerializeToXmlStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -101,6 +103,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -109,7 +112,7 @@ namespace MelleRix.Common.Extensions
             try
             {
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress);
+                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress, true);
                 SerializeToJsonStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -119,6 +122,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
         public static void SerializeToCompressedXmlFile(this object item, string filename)
@@ -126,7 +130,7 @@ namespace MelleRix.Common.Extensions
             try
             {
                 FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress);
+                GZipStream gzip = new GZipStream(fs, CompressionMode.Compress, true);
                 SerializeToXmlStream(item, gzip);
                 gzip.Flush();
                 gzip.Close();
@@ -136,6 +140,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -150,6 +155,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -177,7 +183,8 @@ namespace MelleRix.Common.Extensions
             XmlWriterSettings xmlwriterSettings = new XmlWriterSettings
             {
                 Indent = true,
-                IndentChars = "  "
+                IndentChars = "  ",
+                Encoding = new UTF8Encoding(false)
             };
 
             using (XmlWriter xw = XmlWriter.Create(ms, xmlwriterSettings))
@@ -204,6 +211,7 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -244,12 +252,13 @@ namespace MelleRix.Common.Extensions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
         public static void SerializeToXmlStream(this object item, Stream st)
         {
-            using (StreamWriter sw = new StreamWriter(st, Encoding.UTF8))
+            using (StreamWriter sw = new StreamWriter(st, Encoding.UTF8, 1024, true))
             {
                 XmlSerializer ser = new XmlSerializer(item.GetType());
 

@@ -103,10 +103,6 @@ namespace MelleRix.Common.Types.Installer
         {
             var split = this.Version.Split('.');
             var otherSplit = other.Version.Split('.');
-            if (split.Length != otherSplit.Length)
-            {
-                return -1;
-            }
             for (var i = 0; i < split.Length && i < otherSplit.Length; ++i)
             {
                 var left = split[i].ToInt32();
@@ -114,7 +110,7 @@ namespace MelleRix.Common.Types.Installer
                 if (left < right) return -1;
                 if (left > right) return 1;
             }
-            return 0;
+            return split.Length.CompareTo(otherSplit.Length);
         }
         #endregion
 
