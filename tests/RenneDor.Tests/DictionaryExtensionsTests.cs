@@ -62,6 +62,7 @@ namespace RenneDor.Tests
             Assert.True(Matches("INT", "$=3"));
             Assert.True(Matches("DOUBLE", "#=2"));
             Assert.False(Matches("MISSING", "=1"));
+            Assert.False(new Dictionary<string, object> { { "NULL", null } }.Filter(new Dictionary<string, string> { { "NULL", "=1" } }));
         }
 
         [Fact]
@@ -117,6 +118,11 @@ namespace RenneDor.Tests
             Assert.Equal("2", table.Rows[0]["B"]);
             Assert.Equal("", table.Rows[1]["B"]);
             Assert.False(second.ContainsKey("B"));
+
+            var empty = new Dictionary<string, object> { { "A", null } };
+            Assert.Equal("A=", empty.ToDelimitedString(";"));
+            Assert.Equal("", new List<Dictionary<string, object>> { empty }.ToDataTable().Rows[0]["A"]);
+            Assert.Equal(DateTime.MinValue, empty.GetDateTime("A"));
         }
 
         [Fact]
@@ -124,6 +130,7 @@ namespace RenneDor.Tests
         {
             Assert.Equal(12, "12".ConvertToDesiredType("Int32"));
             Assert.Equal(0, "twelve".ConvertToDesiredType("Int32"));
+            Assert.Equal(12m, "12".ConvertToDesiredType("Decimal"));
             Assert.Equal(new DateTime(1980, 1, 1), "never".ConvertToDesiredType("DateTime"));
 
             var job = new Job();

@@ -169,8 +169,9 @@ namespace MelleRix.RenneDor.Extensions {
         ///  Decrypt data block with AES cipher.
         /// </summary>
         public static byte[] AesDecryptData( RijndaelManaged aes, byte[] dataBlock ) {
-            var decryptor = aes.CreateDecryptor();
-            return decryptor.TransformFinalBlock( dataBlock, 0, dataBlock.Length );
+            using ( var decryptor = aes.CreateDecryptor() ) {
+                return decryptor.TransformFinalBlock( dataBlock, 0, dataBlock.Length );
+            }
         }
 
         public static string AesDecryptData( string keyPhrase, byte[] dataBlock ) {

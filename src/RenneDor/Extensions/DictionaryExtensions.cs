@@ -304,7 +304,7 @@ namespace MelleRix.RenneDor.Extensions {
             return false;
         }
         private static bool CompareInt32(Dictionary<string, object> currentDataRow, object dataValue, int filterValue, string operand) {
-            int result = (int)dataValue - filterValue;
+            int result = ((int)dataValue).CompareTo(filterValue);
 
             switch (operand) {
                 case "<":
@@ -328,7 +328,7 @@ namespace MelleRix.RenneDor.Extensions {
             return false;
         }
         private static bool CompareInt64(Dictionary<string, object> currentDataRow, object dataValue, long filterValue, string operand) {
-            long longResult = (long)dataValue - filterValue;
+            long longResult = ((long)dataValue).CompareTo(filterValue);
 
             switch (operand) {
                 case "<":
@@ -381,13 +381,16 @@ namespace MelleRix.RenneDor.Extensions {
                 //
                 // Convert to string value.
                 //
-                dataValue = dataValue.ToString();
+                dataValue = dataValue?.ToString();
             } else if (operand.StartsWith("#")) {
                 operand = operand.Substring(1);
                 //
                 // Convert to long value.
                 //
                 dataValue = Convert.ToInt64(dataValue);
+            }
+            if (dataValue == null) {
+                return false;
             }
 
             switch (dataValue.GetType().Name) {
@@ -625,6 +628,9 @@ namespace MelleRix.RenneDor.Extensions {
         }
         public static DateTime GetDateTime(this Dictionary<string, object> data, string fieldName) {
             if (data.ContainsKey(fieldName)) {
+                if (data[fieldName] == null) {
+                    return DateTime.MinValue;
+                }
                 return ((DateTime)data[fieldName]);
             }
             return DateTime.MinValue;
@@ -970,7 +976,7 @@ namespace MelleRix.RenneDor.Extensions {
                 if (value is DateTime) {
                     result.AppendFormat("{0}={1}", key, ((DateTime)value).ToString("yyyy/MM/dd HH:mm:ss").Escape());
                 } else {
-                    result.AppendFormat("{0}={1}", key, (value.ToString().Escape()));
+                    result.AppendFormat("{0}={1}", key, (Convert.ToString(value).Escape()));
                 }
                 result.Append(delimiter);
             }
@@ -993,7 +999,7 @@ namespace MelleRix.RenneDor.Extensions {
                 if (value is DateTime) {
                     result.AppendFormat("{0}={1}", key, ((DateTime)value).ToString("yyyy/MM/dd HH:mm:ss").Escape());
                 } else {
-                    result.AppendFormat("{0}={1}", key, (value.ToString().Escape()));
+                    result.AppendFormat("{0}={1}", key, (Convert.ToString(value).Escape()));
                 }
                 result.Append(delimiter);
             }
@@ -1003,7 +1009,7 @@ namespace MelleRix.RenneDor.Extensions {
             return result.ToString();
         }
         public static DataTable ToDataTable(this List<Dictionary<string, object>> data, string tableName = "TABLE") {
-            var table = new DataTable();
+            var table = new DataTable(tableName);
             if (data.Count > 0) {
                 var dataRow = data[0];
                 var keys = dataRow.Keys.OrderBy(a => a).ToList();
@@ -1018,7 +1024,7 @@ namespace MelleRix.RenneDor.Extensions {
                     var newRow = table.NewRow();
                     foreach (DataColumn column in table.Columns) {
                         if (row.ContainsKey(column.ColumnName)) {
-                            var cellValue = row[column.ColumnName].ToString();
+                            var cellValue = Convert.ToString(row[column.ColumnName]);
                             newRow[column.ColumnName] = cellValue;
                         } else {
                             newRow[column.ColumnName] = "";

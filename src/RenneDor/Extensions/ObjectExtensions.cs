@@ -23,6 +23,12 @@ namespace MelleRix.RenneDor.Extensions {
                         return data.ToString();
                     case "Boolean":
                         return Convert.ToBoolean(data);
+                    case "Byte":
+                        return Convert.ToByte(data);
+                    case "Int16":
+                        return Convert.ToInt16(data);
+                    case "UInt16":
+                        return Convert.ToUInt16(data);
                     case "Int32":
                         return Convert.ToInt32(data);
                     case "Int64":
@@ -35,6 +41,8 @@ namespace MelleRix.RenneDor.Extensions {
                         return Convert.ToDouble(data);
                     case "Single":
                         return Convert.ToSingle(data);
+                    case "Decimal":
+                        return Convert.ToDecimal(data);
                     case "Guid":
                         return new Guid((string) data);
 
