@@ -309,12 +309,12 @@ namespace RenneDor
             this.CreateShortcut("Uninstall Job Book", installerExe, Path.Combine(path, @"Uninstall Job Book.lnk"), "", "/uninstall");
 
             // Remove the MelleRix Communications Inc folder.
-            var path2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "MelleRix Communications Inc");
-            if (Directory.Exists(path2))
+            var oldPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "MelleRix Communications Inc");
+            if (Directory.Exists(oldPath))
             {
                 try
                 {
-                    Directory.Delete(path2, true);
+                    Directory.Delete(oldPath, true);
                 }
                 catch
                 {
@@ -325,10 +325,10 @@ namespace RenneDor
 
         private void DeleteShortcuts()
         {
-            var filename3 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), @"Job Book.lnk");
-            if (File.Exists(filename3))
+            var desktopIcon = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), @"Job Book.lnk");
+            if (File.Exists(desktopIcon))
             {
-                File.Delete(filename3);
+                File.Delete(desktopIcon);
             }
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "MelleRix Communications");
             if (Directory.Exists(path))
@@ -348,13 +348,13 @@ namespace RenneDor
             try
             {
                 Log.Debug("Removing old prod and app folders.");
-                var strArray = new[] { PROD_FOLDER_NAME };
-                foreach (var s in strArray)
+                var folderNames = new[] { PROD_FOLDER_NAME };
+                foreach (var folderName in folderNames)
                 {
-                    var path3 = Path.Combine(this.AppFolder, s);
-                    if (Directory.Exists(path3))
+                    var folder = Path.Combine(this.AppFolder, folderName);
+                    if (Directory.Exists(folder))
                     {
-                        Directory.Delete(path3, true);
+                        Directory.Delete(folder, true);
                     }
                 }
             }
@@ -503,13 +503,13 @@ namespace RenneDor
             var renneDor = Path.Combine(this.AppFolder, @"RenneDor");
             try
             {
-                var strArray = new[] { PROD_FOLDER_NAME };
-                foreach (var s in strArray)
+                var folderNames = new[] { PROD_FOLDER_NAME };
+                foreach (var folderName in folderNames)
                 {
-                    var path3 = Path.Combine(this.AppFolder, s);
-                    if (Directory.Exists(path3))
+                    var folder = Path.Combine(this.AppFolder, folderName);
+                    if (Directory.Exists(folder))
                     {
-                        Directory.Delete(path3, true);
+                        Directory.Delete(folder, true);
                     }
                 }
             }
