@@ -316,27 +316,27 @@ namespace MelleRix.Common.Extensions
         private static RijndaelManaged AesGenerateKey(string aPassphrase)
         {
             RijndaelManaged rijndaelManaged = new RijndaelManaged();
-            SHA256Managed managed = new SHA256Managed();
-            rijndaelManaged.BlockSize = 0x80;
-            rijndaelManaged.FeedbackSize = 0x80;
+            SHA256Managed sha256 = new SHA256Managed();
+            rijndaelManaged.BlockSize = 128;
+            rijndaelManaged.FeedbackSize = 128;
             rijndaelManaged.Padding = PaddingMode.PKCS7;
-            byte[] buffer = new byte[(rijndaelManaged.KeySize / 8)];
-            byte[] buffer2 = new byte[(rijndaelManaged.BlockSize / 8)];
-            byte[] buffer3 = managed.ComputeHash(Encoding.UTF8.GetBytes(aPassphrase));
-            int index = 0;
-            while (index < (rijndaelManaged.KeySize / 8))
+            byte[] key = new byte[(rijndaelManaged.KeySize / 8)];
+            byte[] iv = new byte[(rijndaelManaged.BlockSize / 8)];
+            byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(aPassphrase));
+            int keyIndex = 0;
+            while (keyIndex < (rijndaelManaged.KeySize / 8))
             {
-                buffer[index] = buffer3[index];
-                index++;
+                key[keyIndex] = hash[keyIndex];
+                keyIndex++;
             }
-            int num3 = 0;
-            while (num3 < (rijndaelManaged.BlockSize / 8))
+            int ivIndex = 0;
+            while (ivIndex < (rijndaelManaged.BlockSize / 8))
             {
-                buffer2[num3] = 0;
-                num3++;
+                iv[ivIndex] = 0;
+                ivIndex++;
             }
-            rijndaelManaged.Key = buffer;
-            rijndaelManaged.IV = buffer2;
+            rijndaelManaged.Key = key;
+            rijndaelManaged.IV = iv;
             return rijndaelManaged;
         }
     }
