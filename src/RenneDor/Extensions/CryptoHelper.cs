@@ -15,8 +15,8 @@ namespace MelleRix.RenneDor.Extensions {
         ///  Decrypt data block with DES cipher.
         /// </summary>
         public static byte[] DesDecryptData( TripleDES des, byte[] dataBlock ) {
-            using ( var encryptor = des.CreateDecryptor() ) {
-                return encryptor.TransformFinalBlock( dataBlock, 0, dataBlock.Length );
+            using ( var decryptor = des.CreateDecryptor() ) {
+                return decryptor.TransformFinalBlock( dataBlock, 0, dataBlock.Length );
             }
         }
 
@@ -696,7 +696,6 @@ namespace MelleRix.RenneDor.Extensions {
         public static byte[] DecompressBytes( byte[] b ) {
             var memStream = new MemoryStream( b );
             var gzipStream = new GZipStream( memStream, CompressionMode.Decompress );
-            var reader = new BinaryReader( gzipStream );
 
             MemoryStream decomStream = new MemoryStream();
             gzipStream.CopyTo( decomStream );
