@@ -353,10 +353,10 @@ namespace MelleRix.RenneDor.Extensions {
         }
         private static bool CompareOredExpression(Dictionary<string, object> currentDataRow, object dataValue, string filterValue) {
             var matched = false;
-            string[] andedValues = Regex.Split(filterValue, @"\s*\|\s*");
-            foreach (var andedValue in andedValues) {
+            string[] oredValues = Regex.Split(filterValue, @"\s*\|\s*");
+            foreach (var oredValue in oredValues) {
 
-                if (CompareSingleExpression(currentDataRow, dataValue, andedValue)) {
+                if (CompareSingleExpression(currentDataRow, dataValue, oredValue)) {
                     matched = true;
                     break;
                 }
@@ -547,7 +547,7 @@ namespace MelleRix.RenneDor.Extensions {
             StringBuilder sb = new StringBuilder();
             var keys = data.Keys.OrderBy(a => a);
             foreach (var key in keys) {
-                sb.AppendFormat("{0} ({2}) = {1}\n", key, GetValue(data[key]), ((object)data[key] != null ? data[key].GetType().Name : "NULLTYPE"));
+                sb.AppendFormat("{0} ({2}) = {1}\n", key, GetValue(data[key]), (data[key] != null ? data[key].GetType().Name : "NULLTYPE"));
             }
             var text = sb.ToString();
 
@@ -644,7 +644,7 @@ namespace MelleRix.RenneDor.Extensions {
             }
             return (defaultValue);
         }
-        public static decimal GetDecimal(this Dictionary<string, object> data, string fieldName, decimal defaultValue = (decimal)0) {
+        public static decimal GetDecimal(this Dictionary<string, object> data, string fieldName, decimal defaultValue = 0) {
             if (data.ContainsKey(fieldName)) {
                 if (data[fieldName] == null) {
                     return defaultValue;
@@ -716,7 +716,7 @@ namespace MelleRix.RenneDor.Extensions {
             }
             return defaultValue;
         }
-        public static uint GetUInt32(this Dictionary<string, object> data, string fieldName, uint defaultValue = (uint)0) {
+        public static uint GetUInt32(this Dictionary<string, object> data, string fieldName, uint defaultValue = 0) {
             if (data.ContainsKey(fieldName)) {
                 if (data[fieldName] == null) {
                     return defaultValue;
@@ -727,7 +727,7 @@ namespace MelleRix.RenneDor.Extensions {
 
             return (defaultValue);
         }
-        public static ulong GetUInt64(this Dictionary<string, object> data, string fieldName, ulong defaultValue = (ulong)0) {
+        public static ulong GetUInt64(this Dictionary<string, object> data, string fieldName, ulong defaultValue = 0) {
             if (data.ContainsKey(fieldName)) {
                 if (data[fieldName] == null) {
                     return defaultValue;
