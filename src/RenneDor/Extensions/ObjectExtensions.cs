@@ -131,7 +131,7 @@ namespace MelleRix.RenneDor.Extensions {
                                                          templateEnd - templateStart - 2);
                         string propName = "";
                         string propFormat = "";
-                        string templateForLists = "";
+                        string resultValue = "";
                         object data = null;
 
                         int seperatorIndex = templateData.IndexOf(':');
@@ -177,25 +177,25 @@ namespace MelleRix.RenneDor.Extensions {
 
                                     propFormat = propFormat.Substring(3, templateEndNdx - 3);
 
-                                    foreach (object obj2 in (IEnumerable) data) {
-                                        templateForLists += FillTemplate(obj2, propFormat, extraData,
-                                                                         replaceUnknownWithEmptyString);
+                                    foreach (object item in (IEnumerable) data) {
+                                        resultValue += FillTemplate(item, propFormat, extraData,
+                                                                    replaceUnknownWithEmptyString);
                                     }
                                 }
                             }
                             else {
-                                templateForLists = propFormat == ""
-                                                       ? data.ToString()
-                                                       : string.Format(propFormat, data);
+                                resultValue = propFormat == ""
+                                                  ? data.ToString()
+                                                  : string.Format(propFormat, data);
                             }
                         }
                         else {
-                            templateForLists = replaceUnknownWithEmptyString
-                                                   ? ""
-                                                   : templateData;
+                            resultValue = replaceUnknownWithEmptyString
+                                              ? ""
+                                              : templateData;
                         }
 
-                        sb.Append(templateForLists);
+                        sb.Append(resultValue);
                     }
                 }
                 else {
