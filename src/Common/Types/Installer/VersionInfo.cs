@@ -86,8 +86,8 @@ namespace MelleRix.Common.Types.Installer
                 return 0;
             }
 
-            return obj is VersionInfo
-                ? this.CompareTo((VersionInfo)obj)
+            return obj is VersionInfo other
+                ? this.CompareTo(other)
                 : throw new ArgumentException("Object must be of type VersionInfo");
         }
 
